@@ -5,7 +5,7 @@ using System.Text;
 using System.Diagnostics;
 using System.Collections.Specialized;
 using System.Collections.Generic;
-using Json;
+using Ini;
 using Upload;
 
 namespace Upload.MixiConnectAPI
