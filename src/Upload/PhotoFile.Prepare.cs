@@ -35,7 +35,9 @@ namespace Upload {
 		public void Prepare(DirectoryInfo tmpdir, int limit, bool rotate) {
 			using (var image = Image.FromFile(_path)) {
 				if (rotate && Array.IndexOf(image.PropertyIdList, OrientationTag) >= 0) {
-					var orientation = image.GetPropertyItem(OrientationTag).Value[0];
+					// A value of 1 to 8 in one of the two bytes, whichever byte order the file keeps.
+					var value = image.GetPropertyItem(OrientationTag).Value;
+					var orientation = value[0] | value[1];
 					if (orientation < Orientations.Length) {
 						image.RotateFlip(Orientations[orientation]);
 					}
