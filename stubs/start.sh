@@ -17,8 +17,8 @@ if [ ! -f "$dir/server.crt" ]; then
   printf 'subjectAltName=%s\n' "$(echo $names | sed 's/\([^ ]*\)/DNS:\1/g; s/ /,/g')" > "$dir/san.ext"
   openssl x509 -req -in "$dir/server.csr" -CA "$dir/ca.crt" -CAkey "$dir/ca.key" -CAcreateserial \
     -days 3650 -extfile "$dir/san.ext" -out "$dir/server.crt" 2>/dev/null
-  cert-sync --quiet --user "$dir/ca.crt"
 fi
+cert-sync --quiet --user "$dir/ca.crt"
 pkill -f mixi_stand_in.py && sleep 0.5 || true
 STAND_IN_DIR=$dir setsid nohup python3 "$here/mixi_stand_in.py" > "$dir/stand-in.log" 2>&1 < /dev/null &
 for i in $(seq 50); do
