@@ -50,23 +50,10 @@ namespace alrobex {
 			var cancel = new Button();
 			cancel.Text = "Cancel";
 			cancel.Click += delegate { this.Close(); };
-			var layout = new FlowLayoutPanel();
-			layout.FlowDirection = FlowDirection.TopDown;
-			layout.AutoSize = true;
-			layout.WrapContents = false;
-			layout.Padding = new Padding(8);
-			layout.Controls.AddRange(new Control[] {
+			FormLayout.Apply(this, UploadContext.Localized("Album_Caption"),
 				Caption("Album_Existing"), _albums, Caption("Album_NewTitle"), _title,
-				Caption("Album_Description"), _desc, Caption("Album_Privacy"), _privacy, _rotate, ok, cancel
-			});
-			this.Controls.Add(layout);
-			this.Text = UploadContext.Localized("Album_Caption");
+				Caption("Album_Description"), _desc, Caption("Album_Privacy"), _privacy, _rotate, ok, cancel);
 			this.AcceptButton = ok;
-			this.AutoSize = true;
-			this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-			this.FormBorderStyle = FormBorderStyle.FixedDialog;
-			this.MaximizeBox = false;
-			this.StartPosition = FormStartPosition.CenterScreen;
 		}
 
 		/// <summary>

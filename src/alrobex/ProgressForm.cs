@@ -30,25 +30,13 @@ namespace alrobex {
 			_cancel = new Button();
 			_cancel.Text = "Cancel";
 			_cancel.Click += new EventHandler(this.Cancel_Click);
-			var layout = new FlowLayoutPanel();
-			layout.FlowDirection = FlowDirection.TopDown;
-			layout.AutoSize = true;
-			layout.WrapContents = false;
-			layout.Padding = new Padding(8);
-			layout.Controls.AddRange(new Control[] { _thumbnail, _bar, _count, _cancel });
 			_job = new BackgroundWorker();
 			_job.WorkerReportsProgress = true;
 			_job.WorkerSupportsCancellation = true;
 			_job.DoWork += new DoWorkEventHandler(this.Job_DoWork);
 			_job.ProgressChanged += new ProgressChangedEventHandler(this.Job_ProgressChanged);
 			_job.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.Job_Completed);
-			this.Controls.Add(layout);
-			this.Text = UploadContext.Localized("Progress_Caption");
-			this.AutoSize = true;
-			this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-			this.FormBorderStyle = FormBorderStyle.FixedDialog;
-			this.MaximizeBox = false;
-			this.StartPosition = FormStartPosition.CenterScreen;
+			FormLayout.Apply(this, UploadContext.Localized("Progress_Caption"), _thumbnail, _bar, _count, _cancel);
 			this.Shown += delegate { _job.RunWorkerAsync(); };
 		}
 

@@ -37,22 +37,9 @@ namespace alrobex {
 			var cancel = new Button();
 			cancel.Text = "Cancel";
 			cancel.DialogResult = DialogResult.Cancel;
-			var layout = new FlowLayoutPanel();
-			layout.FlowDirection = FlowDirection.TopDown;
-			layout.AutoSize = true;
-			layout.WrapContents = false;
-			layout.Padding = new Padding(8);
-			layout.Controls.AddRange(new Control[] { prompt, url, label, _code, ok, cancel });
-			this.Controls.Add(layout);
-			this.Text = UploadContext.Localized("Signin_Title");
+			FormLayout.Apply(this, UploadContext.Localized("Signin_Title"), prompt, url, label, _code, ok, cancel);
 			this.AcceptButton = ok;
 			this.CancelButton = cancel;
-			this.AutoSize = true;
-			this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-			this.FormBorderStyle = FormBorderStyle.FixedDialog;
-			this.MaximizeBox = false;
-			this.MinimizeBox = false;
-			this.StartPosition = FormStartPosition.CenterScreen;
 		}
 
 		/// <summary>
