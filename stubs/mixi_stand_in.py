@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in of the mixi service, for this machine only: the sign-in page, the token endpoint and the
-photo album API that the uploader calls, kept in memory. The client it registers is read from the
+photo album API that the uploader calls (a token only over https), kept in memory. The client it registers is read from the
 program's App.config. Settings (environment): STAND_IN_DIR (stored photos, certificates),
 STAND_IN_TOKEN_LIFETIME (seconds an access token lives, default 3600)."""
 import json, os, secrets, ssl, sys, threading, time, xml.etree.ElementTree as ET
@@ -52,8 +52,9 @@ class Handler(BaseHTTPRequestHandler):
         return {k: v[0] for k, v in parse_qs(self.body().decode(), keep_blank_values=True).items()}
 
     def signed_in(self):
+        # A token counts only over https, as a bearer token sent in the clear could be reused.
         scheme, _, token = self.headers.get("Authorization", "").partition(" ")
-        return scheme == "OAuth" and access_tokens.get(token, 0) > time.time()
+        return isinstance(self.connection, ssl.SSLSocket) and scheme == "OAuth" and access_tokens.get(token, 0) > time.time()
 
     def do_GET(self):
         url = urlsplit(self.path)

@@ -40,7 +40,7 @@ namespace Upload {
 		public static bool Avail(string fileName) {
 			var fileInfo = new FileInfo(fileName);
 			if (".jpg" == fileInfo.Extension.ToLower() && fileInfo.Exists) {
-				using (var reader = new BinaryReader(fileInfo.OpenRead())) {
+				using (var reader = fileInfo.OpenRead()) {
 					return reader.ReadByte() == 0xff && reader.ReadByte() == 0xd8;
 				}
 			}

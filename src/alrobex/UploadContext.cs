@@ -109,6 +109,7 @@ namespace alrobex {
 				if (_session == null) {
 					var signin = new SigninForm(this, _service);
 					signin.ShowDialog();
+					signin.Dispose();
 				}
 				if (_session != null) {
 					next = new AlbumForm(this);
@@ -236,6 +237,7 @@ namespace alrobex {
 		public static void Information(String id) {
 			var inform = new InformationForm(id);
 			inform.ShowDialog();
+			inform.Dispose();
 			throw new UserCancelled();
 		}
     }

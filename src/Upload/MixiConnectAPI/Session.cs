@@ -70,7 +70,7 @@ namespace Upload.MixiConnectAPI
 			json  =  null;
 			album  =  null;
 			CompleteToken();
-			url  =  "http://api.mixi-platform.com/2/photo/albums/@me/@self";
+			url  =  "https://api.mixi-platform.com/2/photo/albums/@me/@self";
 			if ((String.IsNullOrEmpty(id) == false))
 			{
 				url  +=  ("/" + id);
@@ -200,7 +200,7 @@ namespace Upload.MixiConnectAPI
 				}
 				vals.Add("description", text);
 				vals.Add("visibility", privacy);
-				id  =  Encoding.UTF8.GetString(wc.UploadValues("http://api.mixi-platform.com/2/photo/albums/@me/@self", vals)).ExtractId();
+				id  =  Encoding.UTF8.GetString(wc.UploadValues("https://api.mixi-platform.com/2/photo/albums/@me/@self", vals)).ExtractId();
 			}
 			finally
 			{
@@ -228,7 +228,7 @@ namespace Upload.MixiConnectAPI
 			byte[] bytes  =  null;
 			string rsp  =  null;
 			CompleteToken();
-			req  =  WebRequest.Create(("http://api.mixi-platform.com/2/photo/mediaItems/@me/@self/" + albumID));
+			req  =  WebRequest.Create(("https://api.mixi-platform.com/2/photo/mediaItems/@me/@self/" + albumID));
 			req.Method  =  "POST";
 			req.ContentType  =  "image/jpeg";
 			req.ContentLength  =  image.Length;
