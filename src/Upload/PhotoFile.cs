@@ -3,7 +3,6 @@ namespace Upload {
 	using System;
 	using System.Drawing;
 	using System.IO;
-	using System.Runtime.InteropServices;
 
 	public partial class PhotoFile : IDisposable {
 		private FileInfo _finfo;
@@ -36,7 +35,6 @@ namespace Upload {
 			FreeResources();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool Avail(string fileName) {
 			var fileInfo = new FileInfo(fileName);
 			if (".jpg" == fileInfo.Extension.ToLower() && fileInfo.Exists) {
@@ -80,7 +78,7 @@ namespace Upload {
 		/// <summary>
 		/// Both paths end in FreeResources, so disposing and finalizing release the same resources.
 		/// </summary>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+		protected virtual void Dispose(bool disposing) {
 			if (disposing) {
 				ReleaseResources();
 			} else {

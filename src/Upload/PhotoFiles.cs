@@ -2,11 +2,8 @@ namespace Upload {
 	using System;
 	using System.IO;
 	using System.Collections.Generic;
-	using System.Reflection;
 	using System.Threading;
-	using System.Runtime.InteropServices;
 
-	[DefaultMember("Item")]
 	public partial class PhotoFiles : List<PhotoFile>, IDisposable {
 
 		private DirectoryInfo _tmpdir;
@@ -60,7 +57,7 @@ namespace Upload {
 			return this[index];
 		}
 
-		public void Prepare(int limit, [MarshalAs(UnmanagedType.U1)] bool rotate) {
+		public void Prepare(int limit, bool rotate) {
 			// Does nothing while a worker is running or the list is empty, so a second call cannot
 			// start a second thread.
 			if (_thread == null && Count != 0) {
@@ -76,7 +73,7 @@ namespace Upload {
 			}
 		}
 
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+		protected virtual void Dispose(bool disposing) {
 			if (disposing) {
 				ReleaseResources();
 			} else {

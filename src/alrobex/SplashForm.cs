@@ -5,7 +5,6 @@ namespace alrobex {
 	using System.Windows.Forms;
 	using Upload;
 	using Upload.MixiConnectAPI;
-	using System.Runtime.InteropServices;
 	using System.Resources;
 
 	public class SplashForm : Form {
@@ -111,7 +110,7 @@ namespace alrobex {
 			this.Close();
 		}
 
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] Boolean disposing) {
+		protected override void Dispose(Boolean disposing) {
 			if (disposing) {
 				try {
 					ReleaseResources();

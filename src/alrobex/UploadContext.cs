@@ -7,7 +7,6 @@ namespace alrobex {
     using Upload;
     using Upload.MixiConnectAPI;
 	using c = Ini;
-    using System.Runtime.InteropServices;
 
     public partial class UploadContext : ApplicationContext {
         private Service _service;
@@ -77,7 +76,7 @@ namespace alrobex {
 
         #region IDisposable メンバ
 
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] Boolean disposing) {
+        protected override void Dispose(Boolean disposing) {
             if (disposing) {
                 try {
                     ReleaseResources();
@@ -149,14 +148,13 @@ namespace alrobex {
 			this.ExitThread();
 		}
 
-		public void Prepare(Album album, [MarshalAs(UnmanagedType.U1)] Boolean rotate) {
+		public void Prepare(Album album, Boolean rotate) {
 			_uploadAlbum = album;
 			// 1024 is the size limit passed to the preparation worker.
 			Photos.Prepare(1024, rotate);
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
-		public Boolean Prepare(String title, String desc, String privacy, [MarshalAs(UnmanagedType.U1)] Boolean rotate) {
+		public Boolean Prepare(String title, String desc, String privacy, Boolean rotate) {
 			// Searches backwards for an album with the same title; index ends at -1 when none
 			// matches or the list is empty.
 			int index = (_albums != null ? _albums.Length : 0);
@@ -177,7 +175,7 @@ namespace alrobex {
 			return true;
 		}
 
-		public void Done([MarshalAs(UnmanagedType.U1)] Boolean cancelled) {
+		public void Done(Boolean cancelled) {
 			this.MainForm.Visible = false;
 			if (!cancelled) {
 				MessageBox.Show(UploadContext.Localized("InfoMsg_UploadDone"), "INFORMATION", MessageBoxButtons.OK, MessageBoxIcon.Information);
