@@ -6,7 +6,6 @@ namespace alrobex {
     using System.Resources;
     using Upload;
     using Upload.MixiConnectAPI;
-	using c = Ini;
 
     public partial class UploadContext : ApplicationContext {
         private Service _service;

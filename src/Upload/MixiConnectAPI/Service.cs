@@ -3,7 +3,7 @@ namespace Upload.MixiConnectAPI {
 	using System.Net;
 	using System.Text;
 	using System.Collections.Specialized;
-	using c = Ini;
+	using Ini;
 
 
 	public class Service {
@@ -60,14 +60,14 @@ namespace Upload.MixiConnectAPI {
 				wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
 				var buf = wc.UploadValues("https://secure.mixi-platform.com/2/token", q);
 				var resp = Encoding.UTF8.GetString(buf);
-				c.JsonParser json	= new c.JsonParser(resp);
+				JsonParser json	= new JsonParser(resp);
 				var access	= default(string);
 				var refresh	= default(string);
 				var expire	= default(string);
-				if (!json.Read() || json.Type != c.JsonType.Object) {
+				if (!json.Read() || json.Type != JsonType.Object) {
 					throw new Error();
 				}
-				while (json.Read() && json.Type != c.JsonType.EndObject) {
+				while (json.Read() && json.Type != JsonType.EndObject) {
 					if (string.Compare(json.Name, "access_token") == 0) {
 						access = json.ReadString();
 					} else if (string.Compare(json.Name, "refresh_token") == 0) {
