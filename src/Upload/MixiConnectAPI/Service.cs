@@ -85,9 +85,8 @@ namespace Upload.MixiConnectAPI {
 				// header value.
 				token.access	= "OAuth " + access;
 				token.refresh	= refresh;
-				// expires_in is in seconds and one tick is 100 ns, so 3600 becomes 36,000,000,000
-				// ticks, one hour. A non-numeric value throws FormatException.
-				var expin		= new TimeSpan(long.Parse(expire) * 10000000);
+				// expires_in is in seconds. A non-numeric value throws FormatException.
+				var expin		= new TimeSpan(long.Parse(expire) * TimeSpan.TicksPerSecond);
 				token.expire	+= expin;
 			}
 			return token;
