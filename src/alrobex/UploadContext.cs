@@ -35,7 +35,7 @@ namespace alrobex {
             /// <summary>
             /// UserCancelled is shown nowhere, so a cancel path exits quietly.
             /// </summary>
-            public static new void Show(Exception e) {
+            public static void Show(Exception e) {
 				if (!(e is UserCancelled)) {
 					_show(e.Message);
 				}
