@@ -22,8 +22,7 @@ namespace Upload.MixiConnectAPI
 		#region Static member functions
 		public static Session with(Service host, string code)
 		{
-			Session  session  = new Session(host, host.Authorize(new Token(), code));
-			return session;
+			return new Session(host, host.Authorize(new Token(), code));
 		}
 		#endregion
 #endregion
@@ -66,16 +65,12 @@ namespace Upload.MixiConnectAPI
 			NameValueCollection props;
 			JsonParser json  =  null;
 			Album album  =  null;
-			props  =  null;
-			json  =  null;
-			album  =  null;
 			CompleteToken();
 			url  =  "https://api.mixi-platform.com/2/photo/albums/@me/@self";
 			if ((String.IsNullOrEmpty(id) == false))
 			{
 				url  +=  ("/" + id);
 			}
-			Album[] result;
 			try
 			{
 				wc  =  new WebClient();
@@ -164,14 +159,12 @@ namespace Upload.MixiConnectAPI
 				album.Url  =  props["viewPageUrl"];
 				items.Add(album);
 			}
-			result  =  items.ToArray();
-			return result;
+			return items.ToArray();
 		}
 
 		public Album[] GetAlbums()
 		{
-			Album[] _retval  =  GetAlbums(((string)(null)));
-			return _retval;
+			return GetAlbums(null);
 		}
 
 		public Album CreateAlbum(string name, string description, string privacy)
@@ -180,7 +173,6 @@ namespace Upload.MixiConnectAPI
 			WebClient wc  =  null;
 			NameValueCollection vals  =  null;
 			string id  =  null;
-			result  =  null;
 			CompleteToken();
 			try
 			{
@@ -189,16 +181,7 @@ namespace Upload.MixiConnectAPI
 				wc.Headers.Add("Authorization", _token.access);
 				vals  =  new NameValueCollection();
 				vals.Add("title", name);
-				string text;
-				if ((String.IsNullOrEmpty(description) == true))
-				{
-					text  =  " ";
-				}
-				else
-				{
-					text  =  description;
-				}
-				vals.Add("description", text);
+				vals.Add("description", String.IsNullOrEmpty(description) ? " " : description);
 				vals.Add("visibility", privacy);
 				id  =  Encoding.UTF8.GetString(wc.UploadValues("https://api.mixi-platform.com/2/photo/albums/@me/@self", vals)).ExtractId();
 			}
@@ -216,8 +199,7 @@ namespace Upload.MixiConnectAPI
 			result.Privacy  =  privacy;
 			result.Description  =  description;
 			result.Photos  =  0;
-			Album _retval  =  result;
-			return _retval;
+			return result;
 		}
 
 		public void UploadImage(string albumID, string filename, FileInfo image)
@@ -290,21 +272,19 @@ namespace Upload.MixiConnectAPI
 				}
 				
 			}
-			string url  =  null;
-			string text;
+			string url;
 			Uri uri;
 			if ((String.IsNullOrEmpty(album.Url) == false) 
 						&& Uri.TryCreate(album.Url, UriKind.Absolute, out uri) 
 						&& ((uri.Scheme == Uri.UriSchemeHttp) 
 						|| (uri.Scheme == Uri.UriSchemeHttps)))
 			{
-				text  =  uri.AbsoluteUri;
+				url  =  uri.AbsoluteUri;
 			}
 			else
 			{
-				text  =  "http://photo.mixi.jp/home.pl?from=navi";
+				url  =  "http://photo.mixi.jp/home.pl?from=navi";
 			}
-			url  =  text;
 			Process.Start(url);
 		}
 
@@ -315,8 +295,7 @@ namespace Upload.MixiConnectAPI
 				throw new Error();
 			}
 			DateTime now  =  DateTime.Now;
-			TimeSpan margin;
-			margin  =  new TimeSpan(0, 0, 30);
+			TimeSpan margin  =  new TimeSpan(0, 0, 30);
 			if (((_token.expire - margin) < now))
 			{
 				_host.Authorize(_token, null);
@@ -343,8 +322,7 @@ namespace Upload.MixiConnectAPI
 		{
 			get
 			{
-				Service _retval  =  _host;
-				return _retval;
+				return _host;
 			}
 		}
 #endregion
