@@ -27,21 +27,14 @@ namespace alrobex {
 			}
 		}
 
-		/// <summary>
-		/// The second null check is redundant with the first but harmless.
-		/// </summary>
 		private void ReleaseResources() {
 			if (components != null) {
-				var disposable = components;
-				if (disposable != null) {
-					disposable.Dispose();
-				}
+				components.Dispose();
 			}
 		}
 
 		private void InitializeComponent() {
-			var resource = default(ComponentResourceManager);
-			resource = new ComponentResourceManager(typeof(SplashForm));
+			var resource = new ComponentResourceManager(typeof(SplashForm));
 			this.label1 = new System.Windows.Forms.Label();
 			this.pictureBox1 = new System.Windows.Forms.PictureBox();
 			this.Job = new System.ComponentModel.BackgroundWorker();
