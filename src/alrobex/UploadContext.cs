@@ -103,7 +103,7 @@ namespace alrobex {
 			// Cleared first so the closing form is no longer the main form and its close does not
 			// end the application.
 			this.MainForm = null;
-			if (sender as SplashForm != null) {
+			if (sender is SplashForm) {
 				if (_session == null) {
 					var signin = new SigninForm(this, _service);
 					signin.ShowDialog();
@@ -114,7 +114,7 @@ namespace alrobex {
 				} else {
 					next = new InformationForm("ErrMsg_LoginError");
 				}
-			} else if (sender as AlbumForm != null &&
+			} else if (sender is AlbumForm &&
 				_uploadAlbum != null
 			) {
 				next = new ProgressForm(this);
@@ -198,7 +198,7 @@ namespace alrobex {
 			}
 		}
 
-		public Upload.MixiConnectAPI.Album[] Albums {
+		public Album[] Albums {
 			get {
 				if (_albums == null) {
 					// Fetched once and cached; with no session it is empty, not null.
