@@ -67,7 +67,7 @@ namespace Upload.MixiConnectAPI
 			Album album  =  null;
 			CompleteToken();
 			url  =  "https://api.mixi-platform.com/2/photo/albums/@me/@self";
-			if ((String.IsNullOrEmpty(id) == false))
+			if (!String.IsNullOrEmpty(id))
 			{
 				url  +=  ("/" + id);
 			}
@@ -96,14 +96,14 @@ namespace Upload.MixiConnectAPI
 			{
 				json.Skip();
 			}
-			if ((json.Type != JsonType.Array))
+			if (json.Type != JsonType.Array)
 			{
 				throw new Error();
 			}
 			while ((json.Read() 
 						&& (json.Type != JsonType.EndArray)))
 			{
-				if ((json.Type != JsonType.Object))
+				if (json.Type != JsonType.Object)
 				{
 					throw new Error();
 				}
@@ -111,7 +111,7 @@ namespace Upload.MixiConnectAPI
 				while ((json.Read() 
 							&& (json.Type != JsonType.EndObject)))
 				{
-					if ((String.IsNullOrEmpty(json.Name) == true))
+					if (String.IsNullOrEmpty(json.Name))
 					{
 						throw new Error();
 					}
@@ -121,13 +121,13 @@ namespace Upload.MixiConnectAPI
 						while ((json.Read() 
 									&& (json.Type != JsonType.EndObject)))
 						{
-							if ((string.Compare(json.Name, "visibility") == 0))
+							if (string.Compare(json.Name, "visibility") == 0)
 							{
 								props["privacy"] = json.ReadString();
 							}
 							json.Skip();
 						}
-						if ((json.Type != JsonType.EndObject))
+						if (json.Type != JsonType.EndObject)
 						{
 							throw new Error();
 						}
@@ -139,7 +139,7 @@ namespace Upload.MixiConnectAPI
 					}
 					
 				}
-				if ((json.Type != JsonType.EndObject))
+				if (json.Type != JsonType.EndObject)
 				{
 					throw new Error();
 				}
@@ -189,7 +189,7 @@ namespace Upload.MixiConnectAPI
 			{
 				wc.Dispose();
 			}
-			if ((String.IsNullOrEmpty(id) == true))
+			if (String.IsNullOrEmpty(id))
 			{
 				throw new Error();
 			}
@@ -222,7 +222,7 @@ namespace Upload.MixiConnectAPI
 				do
 				{
 					bytes  =  br.ReadBytes(0x7800);
-					if ((bytes == null))
+					if (bytes == null)
 					{
 						break;
 					}
@@ -254,7 +254,7 @@ namespace Upload.MixiConnectAPI
 					sr.Dispose();
 				}
 			}
-			if ((String.IsNullOrEmpty(rsp) == true))
+			if (String.IsNullOrEmpty(rsp))
 			{
 				throw new Error();
 			}
@@ -262,11 +262,11 @@ namespace Upload.MixiConnectAPI
 
 		public void OpenAlbum(Album album)
 		{
-			if ((String.IsNullOrEmpty(album.Url) == true))
+			if (String.IsNullOrEmpty(album.Url))
 			{
 				Album[] items = null;
 				items  =  GetAlbums(album.ID);
-				if ((items.Length != 0))
+				if (items.Length != 0)
 				{
 					album  =  items[0];
 				}
@@ -290,13 +290,13 @@ namespace Upload.MixiConnectAPI
 
 		public void CompleteToken()
 		{
-			if ((_token == null))
+			if (_token == null)
 			{
 				throw new Error();
 			}
 			DateTime now  =  DateTime.Now;
 			TimeSpan margin  =  new TimeSpan(0, 0, 30);
-			if (((_token.expire - margin) < now))
+			if ((_token.expire - margin) < now)
 			{
 				_host.Authorize(_token, null);
 			}
@@ -304,11 +304,11 @@ namespace Upload.MixiConnectAPI
 
 		public void ReleaseToken()
 		{
-			if ((_token != null))
+			if (_token != null)
 			{
 				{
 					IDisposable disposable  =  (_token as IDisposable);
-					if ((disposable != null))
+					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
