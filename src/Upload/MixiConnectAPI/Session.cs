@@ -264,8 +264,7 @@ namespace Upload.MixiConnectAPI
 		{
 			if (String.IsNullOrEmpty(album.Url))
 			{
-				Album[] items = null;
-				items  =  GetAlbums(album.ID);
+				Album[] items  =  GetAlbums(album.ID);
 				if (items.Length != 0)
 				{
 					album  =  items[0];
